@@ -1,6 +1,6 @@
 using Microsoft.Extensions.DependencyInjection;
 using SixLabors.ImageSharp;
-using SixLabors.ImageSharp.Formats;
+using SixLabors.ImageSharp.Formats.Png;
 using SixLabors.ImageSharp.Processing;
 using TG.Agent.Common.Dtos.Cms;
 using TG.Agent.Common.Imaging;
@@ -40,7 +40,7 @@ public sealed class DesignService(IPluginHostServices host, DesignGate gate, Set
             if ((long)info.Width * info.Height > 40_000_000 || generation.Bytes.Length > 20_971_520)
                 throw new InvalidDataException("生成图片过大。");
             input.Position = 0;
-            using var image = await Image.LoadAsync(new DecoderOptions { MaxFrames = 1 }, input, operation.Token);
+            using var image = await Image.LoadAsync<SixLabors.ImageSharp.PixelFormats.Rgba32>(input, operation.Token);
             var padding = request.Platform is "amazon" ? Color.White : Color.Transparent;
             image.Mutate(x =>
             {
@@ -49,7 +49,7 @@ public sealed class DesignService(IPluginHostServices host, DesignGate gate, Set
                 x.Resize(new ResizeOptions { Size = new(request.Width, request.Height), Mode = ResizeMode.Pad, PadColor = padding });
             });
             using var output = new MemoryStream();
-            await image.SaveAsPngAsync(output, operation.Token);
+            await image.SaveAsPngAsync(output, new PngEncoder { ColorType = PngColorType.RgbWithAlpha }, operation.Token);
             await CheckAsync(operation.Token);
             return new(Convert.ToBase64String(output.ToArray()), "image/png", request.Width, request.Height);
         }
@@ -69,8 +69,8 @@ public sealed class DesignService(IPluginHostServices host, DesignGate gate, Set
             return await storage.SaveSvgAsync(SafeSvg.Validate(System.Text.Encoding.UTF8.GetString(bytes)), request.FileName, request.AltText, ct);
         }
         using var input = new MemoryStream(bytes, false);
-        var info = await Image.IdentifyAsync(input, ct);
-        if (info.Width is < 32 or > 4096 || info.Height is < 32 or > 2160 || info.Metadata.DecodedImageFormat?.DefaultMimeType is not ("image/png" or "image/jpeg" or "image/webp")) throw new ArgumentException("图片格式或尺寸无效。");
+        var (info, format) = await Image.IdentifyWithFormatAsync(input, ct);
+        if (info.Width is < 32 or > 4096 || info.Height is < 32 or > 2160 || format?.DefaultMimeType is not ("image/png" or "image/jpeg" or "image/webp")) throw new ArgumentException("图片格式或尺寸无效。");
         return await storage.SaveRasterAsync(bytes, info.Width, info.Height, request.FileName, request.AltText, ct);
     }
 }

@@ -47,7 +47,7 @@ public sealed class PluginModule : IHotPluginModule
                     case ("POST", "admin/config"):
                     {
                         var configuration = await host.ReadJsonAsync<ConfigurationRequest>(context.Request.Body, new { settings = new PluginSettings(), auth = new PluginAuthSetting(false) }, 65536, token);
-                        await context.Response.WriteAsJsonAsync(await context.RequestServices.GetRequiredService<SettingsStore>().WriteAsync(configuration, token), token);
+                        await context.Response.WriteAsJsonAsync(await context.RequestServices.GetRequiredService<SettingsStore>().SaveAsync(configuration, token), token);
                         return;
                     }
                     case ("POST", "api/generate"):

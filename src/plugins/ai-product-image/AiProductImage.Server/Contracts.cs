@@ -18,6 +18,33 @@ namespace AiProductImage.Server;
 public sealed record ConfigurationRequest(string Revision, PluginSettings Settings);
 public sealed record SimulationRequest(string CallKey, string Text, string Image);
 
+/// <summary>What a product image is to be made from.</summary>
+public sealed record DesignRequest(string Requirement, int Width, int Height, string? BackgroundImageUrl, string? ProductImageUrl,
+    string TextPlacement, string DesignKind, string Platform, string Layout, string[]? MarketingStyles);
+
+/// <summary>An encoded image and its size.</summary>
+public record GeneratedImage(string? ImageBase64, string? ContentType, int Width, int Height);
+
+/// <summary>The image that a generation answers.</summary>
+public sealed record DesignResult(string? ImageBase64, string? ContentType, int Width, int Height) : GeneratedImage(ImageBase64, ContentType, Width, Height);
+
+/// <summary>An image to store in the media library.</summary>
+public sealed record SaveRequest(GeneratedImage? Image, string FileName, string AltText);
+
+/// <summary>Bounds how many generations run at once.</summary>
+public sealed class DesignGate
+{
+    /// <summary>One slot a running generation.</summary>
+    public SemaphoreSlim Slots { get; } = new(2, 2);
+}
+
+/// <summary>What this plug-in makes.</summary>
+internal static class PluginIdentity
+{
+    /// <summary>Raster product images, not SVG.</summary>
+    public static string Kind => "raster";
+}
+
 public sealed class SettingsStore(PluginDeploymentContext deployment) : IDisposable
 {
     public static readonly JsonSerializerOptions Json = new JsonSerializerOptions(JsonSerializerDefaults.Web)
