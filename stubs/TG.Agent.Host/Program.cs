@@ -44,7 +44,7 @@ app.MapPost("/tools/{name}", async (string name, Dictionary<string, JsonElement>
 {
     await using var scope = pluginServices.CreateAsyncScope();
     var tool = scope.ServiceProvider.GetServices<IPluginToolProvider>().Where(provider => enabled.Contains(provider.FeatureId))
-        .SelectMany(provider => provider.GetTools()).FirstOrDefault(tool => tool.Name == name);
+        .SelectMany(provider => provider.GetTools()).FirstOrDefault(candidate => candidate.Name == name);
     if (tool is null) return Results.NotFound();
     try { return Results.Text((await tool.InvokeAsync(new(arguments.ToDictionary(pair => pair.Key, pair => (object?)pair.Value)), ct))?.ToString(), "application/json"); }
     catch (ArgumentException exception) { return Results.BadRequest(exception.Message); }

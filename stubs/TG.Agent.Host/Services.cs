@@ -31,12 +31,13 @@ public sealed class PluginHostServices(IServiceProvider services, string feature
     /// <inheritdoc />
     public async Task<T> ReadJsonAsync<T>(Stream body, object example, int maxBytes, CancellationToken ct)
     {
-        var bytes = new byte[maxBytes + 1];
-        int length = 0, read;
-        while (length < bytes.Length && (read = await body.ReadAsync(bytes.AsMemory(length), ct)) > 0) length += read;
+        using var buffer = new MemoryStream();
+        var chunk = new byte[81920];
+        int read;
+        while (buffer.Length <= maxBytes && (read = await body.ReadAsync(chunk, ct)) > 0) buffer.Write(chunk, 0, read);
         var hint = $"请求须为不超过 {maxBytes} 字节的 JSON，例如：{JsonSerializer.Serialize(example, Web)}";
-        if (length > maxBytes) throw new ArgumentException(hint);
-        try { return JsonSerializer.Deserialize<T>(bytes.AsSpan(0, length), Web) ?? throw new ArgumentException(hint); }
+        if (buffer.Length > maxBytes) throw new ArgumentException(hint);
+        try { return JsonSerializer.Deserialize<T>(buffer.GetBuffer().AsSpan(0, (int)buffer.Length), Web) ?? throw new ArgumentException(hint); }
         catch (JsonException) { throw new ArgumentException(hint); }
     }
 }
@@ -47,8 +48,8 @@ public sealed class MediaLibrary(IConfiguration configuration) : IPluginDesignHo
     /// <summary>The host's data folder (setting DataDirectory).</summary>
     public string DataDirectory { get; } = Path.GetFullPath(configuration["DataDirectory"] ?? "data");
 
-    /// <summary>The media folder.</summary>
-    public string Root => Directory.CreateDirectory(Path.Combine(DataDirectory, "media")).FullName;
+    /// <summary>The media folder, created on first use.</summary>
+    public string Root => field ??= Directory.CreateDirectory(Path.Combine(DataDirectory, "media")).FullName;
 
     /// <inheritdoc />
     public async Task<byte[]> ReadImageAsync(string url, CancellationToken ct)
