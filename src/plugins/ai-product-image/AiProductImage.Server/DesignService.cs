@@ -29,10 +29,10 @@ public sealed class DesignService(IPluginHostServices host, DesignGate gate, Set
         {
             operation.CancelAfter(TimeSpan.FromMinutes(5));
             var configuration = await settings.ReadAsync(operation.Token);
-            var backgroundMessage = configuration.Settings.Message;
+            var style = configuration.Settings.Message;
             ArgumentException.ThrowIfNullOrWhiteSpace(request.ProductImageUrl);
             _ = await host.Services.GetRequiredService<IPluginDesignHost>().ReadImageAsync(request.ProductImageUrl, operation.Token);
-            var prompt = ProductImagePrompt.Build(request, backgroundMessage);
+            var prompt = ProductImagePrompt.Build(request, style);
             var generation = await host.Services.GetRequiredService<IPluginAiService>().GenerateAsync(
                 PluginAiCapability.Image, new(prompt, ReferenceImageUrl: request.ProductImageUrl), operation.Token);
             using var input = new MemoryStream(generation.Bytes, false);

@@ -52,8 +52,8 @@ public sealed class PluginModule : IHotPluginModule
                     }
                     case ("POST", "api/generate"):
                     {
-                        var message = await context.RequestServices.GetRequiredService<DesignService>().GenerateAsync(await host.ReadJsonAsync<DesignRequest>(context.Request.Body, new { requirement = "P", width = 1000, height = 1000, backgroundImageUrl = "U", productImageUrl = "U", textPlacement = "left", designKind = "logo", platform = "general", layout = "auto", marketingStyles = Array.Empty<string>() }, 262144, token), token);
-                        await context.Response.WriteAsJsonAsync(new { contentType = message.ContentType, imageBase64 = message.ImageBase64, width = message.Width, height = message.Height }, token);
+                        var result = await context.RequestServices.GetRequiredService<DesignService>().GenerateAsync(await host.ReadJsonAsync<DesignRequest>(context.Request.Body, new { requirement = "P", width = 1000, height = 1000, backgroundImageUrl = "U", productImageUrl = "U", textPlacement = "left", designKind = "logo", platform = "general", layout = "auto", marketingStyles = Array.Empty<string>() }, 262144, token), token);
+                        await context.Response.WriteAsJsonAsync(new { contentType = result.ContentType, imageBase64 = result.ImageBase64, width = result.Width, height = result.Height }, token);
                         return;
                     }
                     case ("POST", "api/save"):
