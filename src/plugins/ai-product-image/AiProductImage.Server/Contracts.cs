@@ -58,11 +58,7 @@ public sealed class SettingsStore(PluginDeploymentContext deployment) : IDisposa
     {
         if (!File.Exists(FilePath))
         {
-            return new ConfigurationRequest("", new PluginSettings(
-                DisplayName: "AI设计产品首图",
-                CallKey: "generate_cms_product_image",
-                Message: "清晰、简洁、专业，准确呈现用户指定的文字与主题。"
-            ));
+            return new ConfigurationRequest("", new PluginSettings());
         }
         if (new FileInfo(FilePath).Length > 65_536) throw new InvalidDataException("配置文件过大。");
         var bytes = await File.ReadAllBytesAsync(FilePath, ct);

@@ -14,7 +14,7 @@ public sealed class PluginModule : IHotPluginModule
         [new("ai-product-image.main", "AI设计产品首图", [], true)], []);
 
     /// <inheritdoc />
-    public void ConfigureServices(Microsoft.Extensions.DependencyInjection.IServiceCollection services, Microsoft.Extensions.Configuration.IConfiguration configuration)
+    public void ConfigureServices(IServiceCollection services, Microsoft.Extensions.Configuration.IConfiguration configuration)
     {
         services.AddSingleton<SettingsStore>();
         services.AddSingleton<DesignGate>();
